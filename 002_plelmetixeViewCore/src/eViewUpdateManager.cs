@@ -154,9 +154,10 @@ public static class eViewUpdateManager
             string platform = runtimeState.Net9DesktopRuntimeAvailable ? "net9" : "net8";
             // The marker is refreshed before the lease is tried, so a call turned away by an
             // active lease still counts as a recent check.
-            var lease = new eViewUpdateLease();
-            var leaseResult = await lease.TryAcquireAsync(appDir, runtimeState, cancellationToken);
-            if (!leaseResult.Acquired)
+            // A zero recent age: the marker written just above never turns the call away; only a
+            // lease held by another updater does.
+            var leaseResult = await eViewUpdateLease.TryAcquireAsync(markerPath, source, TimeSpan.Zero, callbacks, cancellationToken);
+            if (leaseResult.Lease is not { } lease)
             {
                 await LogAsync(callbacks, source, $"Update check skipped because another update is active: {leaseResult.Message}");
                 return new eViewUpdateResult { Status = eViewUpdateStatus.Skipped, Message = leaseResult.Message };
@@ -169,7 +170,7 @@ public static class eViewUpdateManager
             finally
             {
                 // The lease is released even when RunCoreAsync throws or is cancelled.
-                await lease.ReleaseAsync();
+                await lease.DisposeAsync();
             }
         }
         catch (OperationCanceledException)

@@ -1,0 +1,215 @@
+using System.Net;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Media;
+using OtpNet;
+using pl.elmetix.eViewCore;
+using pl.elmetix.MyDeskViewerL;
+using Xunit;
+
+namespace MyDeskViewer.Tests;
+
+public class ClientTests
+{
+    [Fact]
+    public async Task PasswordSignInWithTwoFactorChallenge()
+    {
+        _ = Stub.Host;
+        var challenge = await Assert.ThrowsAsync<LinuxMfaChallengeRequiredException>(() => LinuxLoginSessionService.CreatePasswordSessionAsync("bob@example.com", "bob-pass-2026", default));
+        Assert.Equal("bob@example.com", challenge.Email);
+        Assert.True(challenge.ExpiresAtUtc > DateTime.UtcNow);
+        var wrong = await Assert.ThrowsAsync<EViewApiException>(() => LinuxLoginSessionService.CompleteMfaSessionAsync(challenge.ChallengeId, "000000", default));
+        Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+        string code = new Totp(Base32Encoding.ToBytes("JBSWY3DPEHPK3PXP")).ComputeTotp();
+        LinuxLoginSessionInfo session = await LinuxLoginSessionService.CompleteMfaSessionAsync(challenge.ChallengeId, code, default);
+        Assert.Equal("bob@example.com", session.Email);
+        Assert.Equal("bob@example.com", LinuxLoginSessionService.CurrentEmail);
+        var used = await Assert.ThrowsAsync<EViewApiException>(() => LinuxLoginSessionService.CompleteMfaSessionAsync(challenge.ChallengeId, code, default));
+        Assert.Equal(HttpStatusCode.Forbidden, used.StatusCode);
+    }
+
+    [AvaloniaFact]
+    public async Task LoginWindowShowsItsRefusals()
+    {
+        _ = Stub.Host;
+        var window = new LinuxLoginWindow();
+        window.Show();
+        var boxes = window.GetLogicalDescendants().OfType<TextBox>().ToList();
+        var signIn = window.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Sign in");
+        TextBlock Error() => window.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Foreground is ISolidColorBrush { Color: var c } && c == Color.Parse("#B82727"));
+
+        boxes[0].Text = "not an email";
+        signIn.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("Enter a valid email address.", Error().Text);
+
+        boxes[0].Text = "ann@example.com";
+        boxes[1].Text = "wrong password";
+        signIn.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        for (int i = 0; i < 100 && Error().Text != "Email or password is incorrect."; i++)
+        {
+            await Task.Delay(50);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        }
+        Assert.Equal("Email or password is incorrect.", Error().Text);
+        window.Close();
+    }
+
+    [Fact]
+    public async Task GoogleAndMicrosoftSignInThroughTheBrowserRedirect()
+    {
+        _ = Stub.Host;
+        Stub.Config();
+        Environment.SetEnvironmentVariable("BROWSER", "curl -s -L -o /dev/null");
+        var statuses = new List<string>();
+        var google = await LinuxGoogleOAuth.SignInAsync(statuses.Add, default);
+        Assert.Equal("ann@example.com", google.Email);
+        Assert.Equal("ann@example.com", (await LinuxLoginSessionService.CreateGoogleSessionAsync(google.IdToken, default)).Email);
+        Assert.Contains(statuses, s => s.Contains("browser"));
+
+        string microsoftToken = await LinuxMicrosoftOAuth.SignInAsync(_ => { }, default);
+        await Assert.ThrowsAsync<LinuxMfaChallengeRequiredException>(() => LinuxLoginSessionService.CreateMicrosoftSessionAsync(microsoftToken, default));
+        var forged = await Assert.ThrowsAsync<EViewApiException>(() => LinuxLoginSessionService.CreateMicrosoftSessionAsync(microsoftToken[..^2] + "xx", default));
+        Assert.Equal(HttpStatusCode.Unauthorized, forged.StatusCode);
+
+        AppConfig broken = Stub.Config();
+        broken.MicrosoftTokenUrl = Stub.Host.ApiUrl + "/oauth/google/token";
+        broken.Save();
+        var failure = await Assert.ThrowsAsync<LinuxMicrosoftOAuthException>(() => LinuxMicrosoftOAuth.SignInAsync(_ => { }, default));
+        Assert.Contains("invalid_grant", failure.DiagnosticDetails);
+        Stub.Config();
+    }
+
+    [Fact]
+    public async Task ThisComputersPasswordPreferenceAndCustomId()
+    {
+        _ = Stub.Host;
+        Assert.Equal(4, (await LinuxMachineAccessService.GetPasswordAsync()).Length);
+        Assert.Equal("pass-1234", await LinuxMachineAccessService.SetPasswordAsync("pass-1234"));
+        Assert.Equal("pass-1234", await LinuxMachineAccessService.GetPasswordAsync());
+        await Assert.ThrowsAsync<ArgumentException>(() => LinuxMachineAccessService.SetPasswordAsync("ab"));
+        Assert.Matches("^[0-9]{4}$", LinuxMachineAccessService.GeneratePassword());
+
+        Assert.True(await LinuxMachineAccessService.SetAllowWithoutPasswordAsync(true));
+        Assert.True(await LinuxMachineAccessService.GetAllowWithoutPasswordAsync());
+
+        Assert.Equal("mybox42", await LinuxMachineAccessService.SetAliasAsync("  mybox42 "));
+        Assert.Equal("mybox42", await LinuxMachineAccessService.GetAliasAsync());
+        await Assert.ThrowsAsync<ArgumentException>(() => LinuxMachineAccessService.SetAliasAsync("MyBox"));
+        Stub.Host.State.Machines["7c1f4e2a-93b5-4d8e-a0f1-2b6c9d3e5a71"].Alias = "takenid";
+        var taken = await Assert.ThrowsAsync<InvalidOperationException>(() => LinuxMachineAccessService.SetAliasAsync("takenid"));
+        Assert.Equal("This custom ID is already in use.", taken.Message);
+    }
+
+    [Fact]
+    public async Task ClaimRaceIsRetriedUntilTheOtherClaimEnds()
+    {
+        _ = Stub.Host;
+        string id = LinuxIdentity.GetMachineId();
+        Assert.True(Stub.Host.State.TryBeginClaim(id));
+        _ = Task.Delay(400).ContinueWith(_ => Stub.Host.State.EndClaim(id));
+        Assert.Equal("race-pass", await LinuxMachineAccessService.SetPasswordAsync("race-pass"));
+
+        Assert.True(Stub.Host.State.TryBeginClaim(id));
+        try
+        {
+            var failed = await Assert.ThrowsAsync<InvalidOperationException>(() => LinuxMachineAccessService.GetPasswordAsync());
+            Assert.Contains("machine_claim_race", failed.Message);
+        }
+        finally
+        {
+            Stub.Host.State.EndClaim(id);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task FriendlyIdIsAssignedShownAndSwitchable()
+    {
+        _ = Stub.Host;
+        string id = LinuxIdentity.GetMachineId();
+        Assert.Matches("^[0-9a-f]{8}-([0-9a-f]{4}-){3}[0-9a-f]{12}$", id);
+        await LinuxFriendlyMachineIdService.EnsureAssignedAsync(default);
+        string friendly = LinuxFriendlyMachineIdService.GetDisplayId(id);
+        Assert.Equal(Stub.Host.State.Machines[id].FriendlyId, friendly);
+        Assert.True(LinuxFriendlyMachineIdService.CanChange);
+        LinuxFriendlyMachineIdService.ChangeDisplayMode();
+        Assert.Equal(id, LinuxFriendlyMachineIdService.GetDisplayId(id));
+        LinuxFriendlyMachineIdService.ChangeDisplayMode();
+        Assert.Equal("other-id", LinuxFriendlyMachineIdService.GetDisplayId("other-id"));
+
+        await Stub.SignInAsync();
+        using var client = LinuxLoginSessionService.CreateAuthenticatedApi();
+        Assert.Equal(id, await LinuxFriendlyMachineIdService.ResolveForContactsAsync(client, friendly.ToUpperInvariant(), default));
+        Assert.Equal("ab12-cd34", await LinuxFriendlyMachineIdService.ResolveForContactsAsync(client, " AB12-CD34 ", default));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => LinuxFriendlyMachineIdService.ResolveForContactsAsync(client, "nosuch9", default));
+    }
+
+    [Fact]
+    public async Task ScannedQrCodeIsSavedToTheAccount()
+    {
+        await Stub.SignInAsync();
+        byte[] png = DesktopQrCodec.CreatePng("5a8d2c6e-4f1b-4e9a-b7c3-9d0e1f2a3b4c", "7777", "Kids laptop");
+        AccessQrPayload payload = DesktopQrCodec.Decode(new MemoryStream(png));
+        using var client = LinuxLoginSessionService.CreateAuthenticatedApi();
+        var (name, groupId) = await DesktopQrAccount.SaveAsync(client, payload, () => true);
+        Assert.Equal("Kids laptop", name);
+        var bootstrap = await client.GetBootstrapAsync();
+        Assert.Contains(bootstrap.Peers, p => p.MachineId == payload.MachineId && p.GroupName == "Auto" && p.AccessPassword == "7777" && p.GroupId == groupId);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopQrAccount.SaveAsync(client, payload, () => false));
+
+        using var generator = new QRCoder.QRCodeGenerator();
+        byte[] foreign = new QRCoder.PngByteQRCode(generator.CreateQrCode("https://example.com/", QRCoder.QRCodeGenerator.ECCLevel.M)).GetGraphic(10);
+        Assert.Equal("Invalid MyDeskViewer QR code.", Assert.Throws<InvalidDataException>(() => DesktopQrCodec.Decode(new MemoryStream(foreign))).Message);
+        Assert.Throws<InvalidDataException>(() => DesktopQrCodec.Decode(new MemoryStream(new byte[100])));
+    }
+
+    [AvaloniaFact]
+    public void LanguageChoiceTranslatesCaptionsAndDirection()
+    {
+        var caption = new TextBlock { Text = "Scan QR" };
+        var window = new Window { Content = new StackPanel { Children = { caption } } };
+        LinuxLocalization.TrackTree(window);
+        try
+        {
+            Assert.True(LinuxLocalization.Select("de_DE.UTF-8", out _));
+            Assert.Equal("de", LinuxLocalization.SelectedPreference);
+            Assert.Equal("QR scannen", caption.Text);
+            Assert.True(LinuxLocalization.Select("ar", out _));
+            Assert.Equal(FlowDirection.RightToLeft, caption.FlowDirection);
+            Assert.True(LinuxLocalization.Select("C", out _));
+            Assert.Equal(LinuxLocalization.Automatic, LinuxLocalization.SelectedPreference);
+        }
+        finally
+        {
+            LinuxLocalization.Select("en", out _);
+        }
+        Assert.Equal("Scan QR", caption.Text);
+        Assert.Equal("Unknown text", LinuxLocalization.Translate("Unknown text"));
+    }
+
+    [Fact]
+    public void DebugModeWritesARedactedStabilityLog()
+    {
+        StabilityDiagnostics.Initialize(() => LinuxDebugMode.IsEnabled);
+        LinuxDebugMode.SetEnabled(true);
+        try
+        {
+            StabilityDiagnostics.Write("Test", "login password=hunter2 AUTH abcdef0123 deviceId=x url=https://h/?token=secret1&a=1");
+            string log = File.ReadAllText(StabilityDiagnostics.LogPath);
+            Assert.Contains("password=[REDACTED]", log);
+            Assert.Contains("[AUTH REDACTED]", log);
+            Assert.DoesNotContain("secret1", log);
+            Assert.DoesNotContain("hunter2", log);
+            Assert.DoesNotContain("abcdef0123", log);
+        }
+        finally
+        {
+            LinuxDebugMode.SetEnabled(false);
+        }
+        long length = new FileInfo(StabilityDiagnostics.LogPath).Length;
+        StabilityDiagnostics.Write("Test", "not written while off");
+        Assert.Equal(length, new FileInfo(StabilityDiagnostics.LogPath).Length);
+    }
+}
