@@ -498,7 +498,9 @@ internal sealed class LinuxLoginWindow : Window
         emailBox.IsEnabled = !value;
         passwordBox.IsEnabled = !value;
         progressBar.IsVisible = value;
-        errorText.IsVisible = false;
+        // Only a new request clears the error; ending one keeps its error visible.
+        if (value)
+            errorText.IsVisible = false;
         statusText.Text = status;
     }
 

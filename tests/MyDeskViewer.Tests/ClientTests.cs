@@ -54,6 +54,7 @@ public class ClientTests
             Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         }
         Assert.Equal("Email or password is incorrect.", Error().Text);
+        Assert.True(Error().IsVisible);
         window.Close();
     }
 
