@@ -31,6 +31,21 @@ public class ClientTests
         Assert.Equal(HttpStatusCode.Forbidden, used.StatusCode);
     }
 
+    [Fact]
+    public async Task TwoFactorSetupNeedsAConfirmedCodeThenGuardsSignIn()
+    {
+        var account = new eViewStub.StubAccount { Email = "carol@example.com", Password = "carol-pass", SuggestMfa = true };
+        account.Groups.Add(new EViewApiGroupDto { Id = 1, Name = "All" });
+        Stub.Host.State.Accounts[account.Email] = account;
+        Assert.True((await LinuxLoginSessionService.CreatePasswordSessionAsync(account.Email, account.Password, default)).MfaSetupSuggested);
+        using var client = LinuxLoginSessionService.CreateAuthenticatedApi();
+        EViewApiMfaSetupResponse setup = await client.BeginMfaSetupAsync();
+        Assert.StartsWith("otpauth://totp/", setup.OtpAuthUri);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<EViewApiException>(() => client.ConfirmMfaSetupAsync("000000"))).StatusCode);
+        await client.ConfirmMfaSetupAsync(new Totp(Base32Encoding.ToBytes(setup.Secret)).ComputeTotp());
+        await Assert.ThrowsAsync<LinuxMfaChallengeRequiredException>(() => LinuxLoginSessionService.CreatePasswordSessionAsync(account.Email, account.Password, default));
+    }
+
     [AvaloniaFact]
     public async Task LoginWindowShowsItsRefusals()
     {
