@@ -10,6 +10,7 @@ namespace pl.elmetix.MyDeskViewerL;
 public sealed class AppConfig
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    private static readonly object SecretSync = new();
 
     public static string SettingsPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "elmetix.pl", "MyDeskViewerL", "settings.json");
@@ -52,7 +53,7 @@ public sealed class AppConfig
     public static string GetOrCreateMachineSecret()
     {
         string path = Path.Combine(Path.GetDirectoryName(SettingsPath)!, "machine-secret");
-        lock (Json)
+        lock (SecretSync)
         {
             if (File.Exists(path) && File.ReadAllText(path).Trim() is { Length: 64 } existing)
                 return existing;

@@ -179,25 +179,22 @@ internal static class LinuxClientControlProbe
     /// Preference order is numeric id, then device and login, then device alone. The throw leaves
     /// TestAsync as an exception, not as a Failed result.
     /// </summary>
-    private static async Task SendConnectAsync(StreamWriter writer, LinuxPeerInfo peer)
+    private static Task SendConnectAsync(StreamWriter writer, LinuxPeerInfo peer)
+        => SendLoggedAsync(writer, ConnectCommand(peer));
+
+    /// <summary>
+    /// The CONNECT line for a peer; a remote session uses the same choice.
+    /// </summary>
+    internal static string ConnectCommand(LinuxPeerInfo peer)
     {
         if (peer.Id > 0)
-        {
-            await SendLoggedAsync(writer, $"CONNECT {peer.Id}");
-            return;
-        }
+            return $"CONNECT {peer.Id}";
 
         if (!string.IsNullOrWhiteSpace(peer.DeviceId) && !string.IsNullOrWhiteSpace(peer.Login))
-        {
-            await SendLoggedAsync(writer, "CONNECT_TARGET " + peer.DeviceId.Trim() + " " + peer.Login.Trim());
-            return;
-        }
+            return "CONNECT_TARGET " + peer.DeviceId.Trim() + " " + peer.Login.Trim();
 
         if (!string.IsNullOrWhiteSpace(peer.DeviceId))
-        {
-            await SendLoggedAsync(writer, "CONNECT_DEVICEID " + peer.DeviceId.Trim());
-            return;
-        }
+            return "CONNECT_DEVICEID " + peer.DeviceId.Trim();
 
         throw new InvalidOperationException("The selected peer does not contain a usable server identity.");
     }

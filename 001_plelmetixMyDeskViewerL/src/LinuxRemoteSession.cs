@@ -99,7 +99,7 @@ internal sealed class LinuxRemoteSession : IAsyncDisposable
         await SendLineAsync("NAME " + Environment.MachineName.ToLowerInvariant(), ct);
         await SendLineAsync("DEVICEID " + LinuxIdentity.GetMachineId(), ct);
         await SendLineAsync("VERSION " + (typeof(LinuxRemoteSession).Assembly.GetName().Version?.ToString() ?? "0"), ct);
-        await SendLineAsync(ConnectCommand(peer), ct);
+        await SendLineAsync(LinuxClientControlProbe.ConnectCommand(peer), ct);
 
         bool passwordVerified = false;
         while (true)
@@ -133,7 +133,7 @@ internal sealed class LinuxRemoteSession : IAsyncDisposable
                     throw new InvalidOperationException("The machine password is incorrect.");
                 peer.AccessPassword = password;
                 passwordVerified = true;
-                await SendLineAsync(ConnectCommand(peer), ct);
+                await SendLineAsync(LinuxClientControlProbe.ConnectCommand(peer), ct);
             }
             else if (line.StartsWith("ERROR GUEST_PASSWORD_INVALID", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("The machine id or access password is incorrect.");
@@ -149,17 +149,6 @@ internal sealed class LinuxRemoteSession : IAsyncDisposable
         udp.Client.ReceiveBufferSize = 4 * 1024 * 1024;
         udp.Connect(((System.Net.IPEndPoint)connection.Tcp.Client.RemoteEndPoint).Address, udpPort);
         TransportStatus = $"UDP relay {config.ServerHost.Trim()}:{udpPort}, AES-GCM";
-    }
-
-    private static string ConnectCommand(LinuxPeerInfo peer)
-    {
-        if (peer.Id > 0)
-            return $"CONNECT {peer.Id}";
-        if (!string.IsNullOrWhiteSpace(peer.DeviceId) && !string.IsNullOrWhiteSpace(peer.Login))
-            return "CONNECT_TARGET " + peer.DeviceId.Trim() + " " + peer.Login.Trim();
-        if (!string.IsNullOrWhiteSpace(peer.DeviceId))
-            return "CONNECT_DEVICEID " + peer.DeviceId.Trim();
-        throw new InvalidOperationException("The selected peer does not contain a usable server identity.");
     }
 
     private static string Word(string line, int index)
@@ -298,7 +287,7 @@ internal sealed class LinuxRemoteSession : IAsyncDisposable
             if (seq <= frameInfo.Sequence)
                 return;
             if (!assemblies.TryGetValue(seq, out FrameAssembly? assembly))
-                assemblies[seq] = assembly = new FrameAssembly(kind, width, height, count);
+                assemblies[seq] = assembly = new FrameAssembly(count);
             if (assembly.Count != count || assembly.Parts[index] != null)
                 return;
             assembly.Parts[index] = chunk[ChunkHeaderBytes..];
@@ -335,13 +324,14 @@ internal sealed class LinuxRemoteSession : IAsyncDisposable
 
         bool sizeChanged;
         bool isFull = kind is 1 or 3 or 4;
+        var info = new LinuxRemoteFrameInfo(seq, kind, width, height, isFull);
         lock (frameSync)
         {
             if (seq <= frameInfo.Sequence)
                 return;
             sizeChanged = frameInfo.Width != width || frameInfo.Height != height;
             frame = pixels;
-            frameInfo = new LinuxRemoteFrameInfo(seq, kind, width, height, isFull);
+            frameInfo = info;
             if (isFull)
             {
                 baseFrames[seq] = pixels;
@@ -351,7 +341,7 @@ internal sealed class LinuxRemoteSession : IAsyncDisposable
         }
         if (sizeChanged)
             ScreenSizeChanged?.Invoke(width, height);
-        FrameChanged?.Invoke(new LinuxRemoteFrameInfo(seq, kind, width, height, isFull));
+        FrameChanged?.Invoke(info);
     }
 
     private static byte[] DecodeJpeg(byte[] data, int width, int height)
@@ -501,11 +491,8 @@ internal sealed class LinuxRemoteSession : IAsyncDisposable
         connection.Tcp.Dispose();
     }
 
-    private sealed class FrameAssembly(byte kind, int width, int height, int count)
+    private sealed class FrameAssembly(int count)
     {
-        public byte Kind { get; } = kind;
-        public int Width { get; } = width;
-        public int Height { get; } = height;
         public int Count { get; } = count;
         public byte[]?[] Parts { get; } = new byte[count][];
         public int Received { get; set; }

@@ -149,8 +149,6 @@ public sealed class StubComputer
                     (kind, data) = SoftwareEcoDxEncoder.TryCompressBrotli(delta.Data, 10, out byte[] compressed) ? ((byte)7, compressed) : ((byte)6, delta.Data);
                     full = data.Length > width * height;
                 }
-                else if (delta.Kind == SoftwareEcoDxBuildKind.NoChange)
-                    data = [];
             }
             if (full)
             {

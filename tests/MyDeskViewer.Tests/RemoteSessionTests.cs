@@ -198,7 +198,9 @@ public class RemoteSessionTests
             Assert.True(pixels[(10 * w + 10) * 4 + 2] > 180); // untouched base stays red
         }
 
-        SendFrame(session, 23, 6, w, h, delta.Data.ToArray().Also(d => BinaryPrimitives.WriteUInt32LittleEndian(d.AsSpan(48), 99)));
+        byte[] unknownBase = delta.Data.ToArray();
+        BinaryPrimitives.WriteUInt32LittleEndian(unknownBase.AsSpan(48), 99);
+        SendFrame(session, 23, 6, w, h, unknownBase);
         Assert.False(session.TryCopyCurrentFrame(IntPtr.Zero, w * 4, out LinuxRemoteFrameInfo last));
         Assert.Equal(22, last.Sequence); // a delta whose base is unknown is dropped
     }
@@ -217,9 +219,4 @@ public class RemoteSessionTests
         Assert.False(session.TryReadDatagram(P2PTransportCrypto.TryEncryptDatagram(token, key, session.SessionId, target + 1, me, 3, payload), out _));
         Assert.False(session.TryReadDatagram(P2PTransportCrypto.TryEncryptDatagram(token, key, session.SessionId + 1, target, me, 4, payload), out _));
     }
-}
-
-internal static class Extensions
-{
-    public static T Also<T>(this T value, Action<T> action) { action(value); return value; }
 }
