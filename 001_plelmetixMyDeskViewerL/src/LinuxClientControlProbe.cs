@@ -175,15 +175,13 @@ internal static class LinuxClientControlProbe
           return LinuxConnectProbeResult.Failed("Remote connection timed out.");
       }
 
-    /// <summary>
-    /// Preference order is numeric id, then device and login, then device alone. The throw leaves
-    /// TestAsync as an exception, not as a Failed result.
-    /// </summary>
     private static Task SendConnectAsync(StreamWriter writer, LinuxPeerInfo peer)
         => SendLoggedAsync(writer, ConnectCommand(peer));
 
     /// <summary>
-    /// The CONNECT line for a peer; a remote session uses the same choice.
+    /// The CONNECT line for a peer; a remote session uses the same choice. Preference order is
+    /// numeric id, then device and login, then device alone. The throw leaves TestAsync as an
+    /// exception, not as a Failed result.
     /// </summary>
     internal static string ConnectCommand(LinuxPeerInfo peer)
     {

@@ -1,21 +1,21 @@
 namespace pl.elmetix.MyDeskViewerL;
 
 /// <summary>
-/// The client's log: one line on stdout (stderr for errors), and a copy in the redacted stability
-/// log while debug mode is on.
+/// The client's log. Important lines (failures and changes to the account) go to stdout; every
+/// line is copied to the redacted stability log while debug mode is on.
 /// </summary>
 internal static class LinuxLog
 {
     private static readonly SemaphoreSlim Sync = new(1, 1);
 
-    public static async Task WriteAsync(string source, string message, bool isError = false)
+    public static async Task WriteAsync(string source, string message, bool important = false)
     {
         await Sync.WaitAsync();
         try
         {
-            string line = $"{DateTime.Now:HH:mm:ss.fff} {(isError ? "ERROR" : "INFO")} [{source}] {message}";
-            await (isError ? Console.Error : Console.Out).WriteLineAsync(line);
-            StabilityDiagnostics.Write(source, message, isError ? "ERROR" : "INFO");
+            if (important)
+                await Console.Out.WriteLineAsync($"{DateTime.Now:HH:mm:ss.fff} [{source}] {message}");
+            StabilityDiagnostics.Write(source, message);
         }
         finally
         {

@@ -109,9 +109,9 @@ internal sealed class LinuxRemoteSession : IAsyncDisposable
                 await SendLineAsync("SVPONG " + line[7..].Trim(), ct);
             else if (line.StartsWith("P2P_KEY ", StringComparison.OrdinalIgnoreCase))
             {
-                token = Word(line, 2);
-                masterKey = Word(line, 3);
-                int.TryParse(Word(line, 4), out targetId);
+                token = Word(line, 3);
+                masterKey = Word(line, 5);
+                int.TryParse(Word(line, 6), out targetId);
             }
             else if (line.StartsWith("SESSION ", StringComparison.OrdinalIgnoreCase) && line.Contains(" ACCEPTED", StringComparison.OrdinalIgnoreCase))
             {

@@ -68,7 +68,7 @@ internal sealed class MainWindow : Window
         scanQr.Click += ScanQr_Click;
 
         signInButton.Click += SignIn_Click;
-        mfaButton.Click += async (_, _) => await RunAsync(accountText, async () =>
+        mfaButton.Click += async (_, _) => await RunAsync(listStatus, async () =>
         {
             if (!await LinuxMfaSetupWindow.ShowAsync(this, lifetimeCts.Token))
                 throw new InvalidOperationException("2FA setup was not completed.");

@@ -14,7 +14,7 @@ internal static class Program
         // Must run before Avalonia reads AVALONIA_SCREEN_SCALE_FACTORS.
         LinuxInterfaceScale.Configure();
         LinuxDebugMode.Initialize();
-        StabilityDiagnostics.Initialize(() => LinuxDebugMode.IsEnabled);
+        StabilityDiagnostics.Initialize(LinuxDebugMode.RefreshFromMarker);
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 

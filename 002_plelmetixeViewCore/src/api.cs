@@ -24,7 +24,7 @@ public class api : IDisposable
     public api(string? accessToken)
     {
         string baseUrl = Environment.GetEnvironmentVariable(BaseUrlVariable) ?? "";
-        if (!Uri.TryCreate(baseUrl.Trim().TrimEnd('/') + "/", UriKind.Absolute, out Uri? baseAddress))
+        if (!Uri.TryCreate(baseUrl.Trim().TrimEnd('/') + "/", UriKind.Absolute, out Uri? baseAddress) || baseAddress.Scheme is not ("http" or "https"))
             throw new InvalidOperationException($"The account API address is not set: set the environment variable {BaseUrlVariable} (for example http://127.0.0.1:5080).");
         http = new HttpClient { BaseAddress = baseAddress, Timeout = TimeSpan.FromSeconds(30) };
         if (!string.IsNullOrWhiteSpace(accessToken))
@@ -195,7 +195,6 @@ public sealed class EViewApiMfaSetupResponse : EViewApiResult
 
 public sealed class EViewApiBootstrapResponse : EViewApiResult
 {
-    public string Email { get; set; } = "";
     public List<EViewApiGroupDto> Groups { get; set; } = new();
     public List<EViewApiPeerDto> Peers { get; set; } = new();
 }

@@ -25,8 +25,8 @@ public static class eViewVersion
         if (numeric.Length == 0)
             return false;
 
-        // Version.TryParse needs at least two parts, so a bare "101" does not parse.
-        if (!Version.TryParse(numeric, out Version? parsed) || parsed == null)
+        // Version.TryParse needs at least two parts, so a bare "101" is read as major version 101.0.
+        if (!Version.TryParse(numeric.Contains('.') ? numeric : numeric + ".0", out Version? parsed) || parsed == null)
             return false;
 
         version = Normalize(parsed);

@@ -144,7 +144,7 @@ public static class StubApi
             if (Caller(context, state) is not { } account)
                 return Error(401, "unauthorized", "Sign in first.");
             lock (state.Sync)
-                return Results.Json(new EViewApiBootstrapResponse { Ok = true, Email = account.Email, Groups = account.Groups.ToList(), Peers = account.Peers.ToList() });
+                return Results.Json(new EViewApiBootstrapResponse { Ok = true, Groups = account.Groups.ToList(), Peers = account.Peers.ToList() });
         });
 
         app.MapPost("/api/groups/ensure", (HttpContext context, JsonObject body) =>

@@ -242,7 +242,7 @@ public sealed class StubControlServer : IAsyncDisposable
         connection.Session = session;
         relays[session.Token] = session;
         await connection.SendAsync($"OK CONNECT SID {session.Sid}");
-        await connection.SendAsync($"P2P_KEY {session.Sid} {session.Token} {session.MasterKey} {computer.Id}");
+        await connection.SendAsync($"P2P_KEY {session.Sid} TOKEN {session.Token} CRYPTOKEY {session.MasterKey} {computer.Id}");
         await connection.SendAsync($"SESSION {session.Sid} ACCEPTED");
         Console.WriteLine($"[control] session {session.Sid}: client {connection.Id} -> {machine.Name} ({(connection.Account?.Email ?? "guest")})");
         computer.StartSession(session);
@@ -261,12 +261,6 @@ public sealed class StubControlServer : IAsyncDisposable
     /// <summary>Sends a reliable packet from a computer to the client of its session.</summary>
     public Task SendToClientAsync(StubRelaySession session, byte[] payload)
         => session.Client.SendAsync(RemoteAdminProtocol.ReliableRelayCommand + " " + Convert.ToBase64String(payload));
-
-    public async Task CloseFromComputerAsync(StubRelaySession session, string reason)
-    {
-        await session.Client.SendAsync($"SESSION {session.Sid} CLOSED {reason}");
-        EndSession(session, reason);
-    }
 
     /// <summary>
     /// Forwards each sealed datagram to the other end of its session, found by the clear-text token

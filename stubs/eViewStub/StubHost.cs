@@ -53,6 +53,8 @@ public sealed class StubHost : IAsyncDisposable
         return X509Certificate2.CreateFromPemFile(certPath, keyPath);
     }
 
+    public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await Control.DisposeAsync();

@@ -5,6 +5,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.VisualTree;
 using OtpNet;
 using pl.elmetix.eViewCore;
 using pl.elmetix.MyDeskViewerL;
@@ -63,14 +65,136 @@ public class ClientTests
         boxes[0].Text = "ann@example.com";
         boxes[1].Text = "wrong password";
         signIn.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-        for (int i = 0; i < 100 && Error().Text != "Email or password is incorrect."; i++)
-        {
-            await Task.Delay(50);
-            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-        }
-        Assert.Equal("Email or password is incorrect.", Error().Text);
+        await Ui.UntilAsync(() => Error().Text == "Email or password is incorrect.", "the refusal");
         Assert.True(Error().IsVisible);
         window.Close();
+    }
+
+    private static bool Shows(Window window, string text) => window.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text);
+
+    private static async Task<(MainWindow Window, List<LinuxPeerInfo> Rows)> OpenComputerListAsync()
+    {
+        var window = new MainWindow();
+        window.Show();
+        Ui.Click(window, "Refresh");
+        await Ui.UntilAsync(() => window.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.EndsWith(" in all.") == true), "the computer list");
+        return (window, window.GetLogicalDescendants().OfType<ListBox>().Single().Items.Cast<LinuxPeerInfo>().ToList());
+    }
+
+    [AvaloniaFact]
+    public async Task ComputerListMergesSavedAndOnlineComputersWithFavouritesFirst()
+    {
+        await Stub.SignInAsync();
+        using (var client = LinuxLoginSessionService.CreateAuthenticatedApi())
+            await client.UpsertPeerAsync(new EViewApiPeerUpsertRequest { MachineId = "0a0a0a0a-0000-4000-8000-00000000000a", OwnName = "Aardvark box", GroupId = 1 });
+        Stub.Config();
+        var (window, rows) = await OpenComputerListAsync();
+        LinuxPeerInfo office = Assert.Single(rows, r => r.DeviceId == "7c1f4e2a-93b5-4d8e-a0f1-2b6c9d3e5a71");
+        Assert.Equal(("Office PC", "Office", "Online"), (office.DisplayName, office.LocalGroup, office.StatusText));
+        LinuxPeerInfo old = Assert.Single(rows, r => r.DeviceId == "e4b7a9c3-1d2f-4a6b-8c5e-7f9a0b1c2d3e");
+        Assert.Equal(("Old server", "All", "Offline"), (old.DisplayName, old.LocalGroup, old.StatusText));
+        Assert.Equal("Aardvark box", rows.First(r => r.LocalGroup == "All").DisplayName);
+
+        window.UpdateLayout();
+        var star = window.GetLogicalDescendants().OfType<ListBox>().Single().ContainerFromItem(old)!.GetVisualDescendants().OfType<Button>().First();
+        star.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        window.Close();
+        Assert.Contains(old.DeviceId, AppConfig.Load().Favorites);
+        var (reloaded, again) = await OpenComputerListAsync();
+        LinuxPeerInfo first = again.First(r => r.LocalGroup == "All");
+        Assert.Equal(("Old server", true), (first.DisplayName, first.IsFavorite));
+        reloaded.Close();
+        Stub.Config();
+    }
+
+    [AvaloniaFact]
+    public async Task AddedComputerLandsInTheAccountInANewGroup()
+    {
+        await Stub.SignInAsync();
+        var owner = new Window();
+        owner.Show();
+        var window = new LinuxPeerAddWindow();
+        Task<bool> saved = window.ShowDialog<bool>(owner);
+        await Ui.UntilAsync(() => window.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("Loaded ") == true), "the groups");
+        var boxes = window.GetLogicalDescendants().OfType<TextBox>().ToList(); // name, description, machine id, new group, password
+        boxes[0].Text = "Garage box";
+        Ui.Click(window, "Save");
+        Assert.True(Shows(window, "Machine ID is required."));
+
+        boxes[2].Text = "3f2e1d0c-aaaa-4bbb-8ccc-000000000042";
+        boxes[3].Text = "Garage";
+        Ui.Click(window, "Save");
+        await Ui.UntilAsync(() => saved.IsCompleted, "the window to close");
+        Assert.True(await saved);
+        using var client = LinuxLoginSessionService.CreateAuthenticatedApi();
+        var bootstrap = await client.GetBootstrapAsync();
+        Assert.Contains(bootstrap.Peers, p => p.MachineId == "3f2e1d0c-aaaa-4bbb-8ccc-000000000042" && p.OwnName == "Garage box" && p.GroupName == "Garage");
+        owner.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task EditedComputerKeepsItsPlaceWithTheNewNameAndGroup()
+    {
+        await Stub.SignInAsync();
+        using var client = LinuxLoginSessionService.CreateAuthenticatedApi();
+        var before = await client.UpsertPeerAsync(new EViewApiPeerUpsertRequest { MachineId = "9d8c7b6a-0000-4000-8000-000000000007", OwnName = "Shed box", GroupId = 1 });
+        var owner = new Window();
+        owner.Show();
+        var window = new LinuxPeerEditWindow(new LinuxPeerInfo { Role = "offline", DeviceId = before.MachineId, Alias = "Shed box", LocalGroup = "All", SavedPeerId = before.Id });
+        Task<bool> saved = window.ShowDialog<bool>(owner);
+        await Ui.UntilAsync(() => Shows(window, "Ready."), "the groups");
+        var boxes = window.GetLogicalDescendants().OfType<TextBox>().ToList(); // name, new group, password
+        boxes[0].Text = "Workshop";
+        boxes[1].Text = "Outbuildings";
+        Ui.Click(window, "Save");
+        await Ui.UntilAsync(() => saved.IsCompleted, "the window to close");
+        Assert.True(await saved);
+        var after = Assert.Single((await client.GetBootstrapAsync()).Peers, p => p.MachineId == before.MachineId);
+        Assert.Equal((before.Id, "Workshop", "Outbuildings"), (after.Id, after.OwnName, after.GroupName));
+        owner.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task SharedQrCodeCarriesThisMachinesIdPasswordAndName()
+    {
+        _ = Stub.Host;
+        Stub.Config();
+        string password = await LinuxMachineAccessService.GetPasswordAsync();
+        var main = new MainWindow();
+        main.Show();
+        await Ui.UntilAsync(() => Shows(main, password), "the access password");
+        Ui.Click(main, "Share QR");
+        await Ui.UntilAsync(() => main.OwnedWindows.Count == 1, "the QR window");
+        var png = new MemoryStream();
+        ((Bitmap)main.OwnedWindows[0].GetLogicalDescendants().OfType<Image>().Single().Source!).Save(png);
+        png.Position = 0;
+        AccessQrPayload payload = DesktopQrCodec.Decode(png);
+        Assert.Equal((LinuxIdentity.GetMachineId(), password, DesktopQrCodec.LocalName), (payload.MachineId, payload.Password, payload.DisplayName));
+        main.OwnedWindows[0].Close();
+        main.Close();
+    }
+
+    [Fact]
+    public void InterfaceScaleComesFromTheSettingsUnlessTheVariableIsSet()
+    {
+        const string variable = "AVALONIA_SCREEN_SCALE_FACTORS";
+        AppConfig config = Stub.Config();
+        config.InterfaceScalePercent = 150;
+        config.Save();
+        try
+        {
+            Environment.SetEnvironmentVariable(variable, null);
+            LinuxInterfaceScale.Configure();
+            Assert.Matches("^[A-Za-z0-9_.-]+=1.5(;[A-Za-z0-9_.-]+=1.5)*$", Environment.GetEnvironmentVariable(variable));
+            Environment.SetEnvironmentVariable(variable, "DP-1=2");
+            LinuxInterfaceScale.Configure();
+            Assert.Equal("DP-1=2", Environment.GetEnvironmentVariable(variable));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(variable, null);
+            Stub.Config();
+        }
     }
 
     [Fact]
@@ -206,23 +330,26 @@ public class ClientTests
     }
 
     [Fact]
-    public void DebugModeWritesARedactedStabilityLog()
+    public async Task DebugModeWritesARedactedStabilityLogUntilItsMarkerIsRemoved()
     {
-        StabilityDiagnostics.Initialize(() => LinuxDebugMode.IsEnabled);
+        StabilityDiagnostics.Initialize(LinuxDebugMode.RefreshFromMarker);
         LinuxDebugMode.SetEnabled(true);
         try
         {
             StabilityDiagnostics.Write("Test", "login password=hunter2 AUTH abcdef0123 deviceId=x url=https://h/?token=secret1&a=1");
+            await Stub.SignInAsync();
+            Assert.True((await LinuxClientControlProbe.TestAsync(Stub.Config(), RemoteSessionTests.OnlinePeer("home-laptop"), (_, _) => Task.FromResult(""))).Success);
             string log = File.ReadAllText(StabilityDiagnostics.LogPath);
             Assert.Contains("password=[REDACTED]", log);
-            Assert.Contains("[AUTH REDACTED]", log);
+            Assert.Contains("SERVER: SESSION", log);
             Assert.DoesNotContain("secret1", log);
             Assert.DoesNotContain("hunter2", log);
             Assert.DoesNotContain("abcdef0123", log);
+            Assert.DoesNotMatch("[0-9a-fA-F]{32}", log); // the session token and key of P2P_KEY
         }
         finally
         {
-            LinuxDebugMode.SetEnabled(false);
+            File.Delete(LinuxDebugMode.MarkerPath);
         }
         long length = new FileInfo(StabilityDiagnostics.LogPath).Length;
         StabilityDiagnostics.Write("Test", "not written while off");

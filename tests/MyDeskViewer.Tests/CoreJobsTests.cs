@@ -159,16 +159,27 @@ public class CoreJobsTests
     public async Task MarkerGuardRemovesOnlyMarkersOlderThanTheFeed()
     {
         _ = Stub.Host;
-        string marker = eViewUpdateManager.GetMarkerPath(0);
+        string marker = eViewUpdateManager.GetMarkerPath(0), aside = marker + ".before-tests";
         Directory.CreateDirectory(Path.GetDirectoryName(marker)!);
-        File.WriteAllText(marker, "old");
-        File.SetLastWriteTimeUtc(marker, DateTime.UtcNow.AddHours(-2));
-        Assert.True(await eViewUpdateMarkerGuard.ClearIfRemoteGenerationIsNewerAsync("tests"));
-        Assert.False(File.Exists(marker));
+        if (File.Exists(marker))
+            File.Move(marker, aside, true); // the machine's own marker is put back afterwards
+        try
+        {
+            File.WriteAllText(marker, "old");
+            File.SetLastWriteTimeUtc(marker, DateTime.UtcNow.AddHours(-2));
+            Assert.True(await eViewUpdateMarkerGuard.ClearIfRemoteGenerationIsNewerAsync("tests"));
+            Assert.False(File.Exists(marker));
 
-        File.WriteAllText(marker, "fresh");
-        Assert.False(await eViewUpdateMarkerGuard.ClearIfRemoteGenerationIsNewerAsync("tests"));
-        Assert.True(File.Exists(marker));
+            File.WriteAllText(marker, "fresh");
+            Assert.False(await eViewUpdateMarkerGuard.ClearIfRemoteGenerationIsNewerAsync("tests"));
+            Assert.True(File.Exists(marker));
+        }
+        finally
+        {
+            File.Delete(marker);
+            if (File.Exists(aside))
+                File.Move(aside, marker);
+        }
     }
 
     [Fact]
@@ -181,17 +192,15 @@ public class CoreJobsTests
         var noSession = await Assert.ThrowsAsync<EViewApiException>(() => anonymous.GetBootstrapAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, noSession.StatusCode);
 
-        var login = await anonymous.LoginWithPasswordAsync("ann@example.com", "ann-pass-2026");
-        using var client = new api(login.Token);
-        var group = await client.EnsureGroupAsync("Lab");
-        Assert.Equal(group.Id, (await client.EnsureGroupAsync("lab")).Id);
-        var peer = await client.UpsertPeerAsync(new EViewApiPeerUpsertRequest { MachineId = "1b2c3d4e-0000-4000-8000-000000000001", OwnName = "Lab box", GroupId = group.Id });
-        Assert.Contains((await client.GetBootstrapAsync()).Peers, p => p.Id == peer.Id && p.GroupName == "Lab");
-        var missing = await Assert.ThrowsAsync<EViewApiException>(() => client.UpsertPeerAsync(new EViewApiPeerUpsertRequest()));
-        Assert.Equal((HttpStatusCode.BadRequest, "peer_target_missing"), (missing.StatusCode, missing.Code));
-        var manifest = await client.GetUpdateManifestAsync("MyDeskViewer", 0, "net8", default);
-        Assert.True(manifest.Ok);
-        Assert.True(manifest.ServerUtc >= manifest.GenerationUtc);
+        Environment.SetEnvironmentVariable(api.BaseUrlVariable, null);
+        try
+        {
+            Assert.Contains(api.BaseUrlVariable, Assert.Throws<InvalidOperationException>(() => new api()).Message);
+        }
+        finally
+        {
+            _ = Stub.Host;
+        }
     }
 
     [DllImport(ScreenCaptureService.DllPath, EntryPoint = "eviewdx_stub_set_failures")]

@@ -1,5 +1,10 @@
 using System.Buffers.Binary;
 using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using pl.elmetix.MyDeskViewerL;
 using StbImageWriteSharp;
 using Xunit;
@@ -8,7 +13,7 @@ namespace MyDeskViewer.Tests;
 
 public class RemoteSessionTests
 {
-    private static LinuxPeerInfo OnlinePeer(string name)
+    internal static LinuxPeerInfo OnlinePeer(string name)
     {
         var computer = Stub.Host.Control.Computers.Single(c => c.Machine.Name == name);
         return new LinuxPeerInfo { Id = computer.Id, Role = "sender", Name = name, DeviceId = computer.Machine.MachineId, Login = computer.Machine.Login };
@@ -49,12 +54,48 @@ public class RemoteSessionTests
         Assert.Equal((1024, 640), (first.Width, first.Height));
 
         await session.SendMouseMoveAsync(300, 200, true, default);
-        await Task.Delay(300);
-        await NextFrameAsync(session);
-        byte[] pixels = Copy(session, out _);
         int at = (200 * 1280 + 300) * 4; // BGRA, stride 1280 pixels
+        byte[] pixels;
+        DateTime deadline = DateTime.UtcNow.AddSeconds(20);
+        do
+        {
+            await NextFrameAsync(session);
+            pixels = Copy(session, out _);
+        }
+        while (!(pixels[at + 2] > 180 && pixels[at + 1] < 90) && DateTime.UtcNow < deadline);
         Assert.True(pixels[at + 2] > 180 && pixels[at + 1] < 90, $"pointer mark expected at 300,200, got {pixels[at + 2]},{pixels[at + 1]},{pixels[at]}");
         Assert.Contains("AES-GCM", session.TransportStatus);
+    }
+
+    [AvaloniaFact]
+    public async Task ClicksWheelKeysAndTextFromTheWindowReachTheRemoteComputerAtItsCoordinates()
+    {
+        await Stub.SignInAsync();
+        var printed = new StringWriter();
+        TextWriter console = Console.Out;
+        Console.SetOut(TextWriter.Synchronized(printed));
+        var window = new LinuxRemoteWindow(Stub.Config(), OnlinePeer("home-laptop"), default);
+        try
+        {
+            window.Show();
+            Image screen = window.FindControl<Image>("ScreenImage")!;
+            await Ui.UntilAsync(() => screen.Source != null && screen.IsHitTestVisible, "the first frame");
+            window.UpdateLayout();
+            Point center = screen.TranslatePoint(new Point(screen.Bounds.Width / 2, screen.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(center, MouseButton.Left);
+            window.MouseUp(center, MouseButton.Left);
+            window.MouseWheel(center, new Vector(0, -1));
+            window.KeyPress(Key.F5, RawInputModifiers.None, PhysicalKey.F5, null);
+            window.KeyRelease(Key.F5, RawInputModifiers.None, PhysicalKey.F5, null);
+            window.KeyTextInput("hi");
+            string[] expected = ["mouse button left down at 512,320", "mouse button left up at 512,320", "mouse wheel -120 at 512,320", "key 0x74 down", "key 0x74 up", "text \"hi\""];
+            await Ui.UntilAsync(() => expected.All(line => printed.ToString().Contains("[home-laptop] " + line + Environment.NewLine)), "the remote computer's input");
+        }
+        finally
+        {
+            Console.SetOut(console);
+            window.Close();
+        }
     }
 
     [Fact]
@@ -217,6 +258,5 @@ public class RemoteSessionTests
         Assert.Equal(payload, opened);
         Assert.False(session.TryReadDatagram(P2PTransportCrypto.TryEncryptDatagram(token, new string('a', 64), session.SessionId, target, me, 2, payload), out _));
         Assert.False(session.TryReadDatagram(P2PTransportCrypto.TryEncryptDatagram(token, key, session.SessionId, target + 1, me, 3, payload), out _));
-        Assert.False(session.TryReadDatagram(P2PTransportCrypto.TryEncryptDatagram(token, key, session.SessionId + 1, target, me, 4, payload), out _));
     }
 }

@@ -1,6 +1,10 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Avalonia.Themes.Fluent;
 using eViewStub;
 using pl.elmetix.MyDeskViewerL;
@@ -15,7 +19,7 @@ public sealed class TestApp : Application
 {
     public override void Initialize() => Styles.Add(new FluentTheme());
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 /// <summary>
@@ -75,5 +79,24 @@ public static class Stub
         while (!File.Exists(Path.Combine(dir, "MyDeskViewer.slnx")))
             dir = Path.GetDirectoryName(dir) ?? throw new InvalidOperationException("Repository root not found.");
         return dir;
+    }
+}
+
+/// <summary>Drives headless windows as a user would: clicks by caption, waits for what shows.</summary>
+public static class Ui
+{
+    public static void Click(Control root, string caption)
+        => root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == caption).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Runs the UI jobs until the condition holds; fails after 20 s.</summary>
+    public static async Task UntilAsync(Func<bool> condition, string what)
+    {
+        DateTime deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
     }
 }
