@@ -48,7 +48,13 @@ switch (command)
     case "capture":
     {
         using var capture = new ScreenCaptureService();
-        Console.WriteLine("Initialize: " + capture.Initialize() + (capture.LastError.Length > 0 ? " (" + capture.LastError + ")" : ""));
+        bool initialized = capture.Initialize();
+        Console.WriteLine("Initialize: " + initialized + (capture.LastError.Length > 0 ? " (" + capture.LastError + ")" : ""));
+        if (!initialized)
+        {
+            Environment.ExitCode = 1;
+            break;
+        }
         for (int i = 0; i < 2; i++)
             Console.WriteLine($"Streaming packet: {capture.CaptureStreamingPacket()} kind={capture.LastPacketKind} bytes={capture.GetLastCaptureData().Length} error='{capture.LastError}'");
         capture.useEcoDX = false;
