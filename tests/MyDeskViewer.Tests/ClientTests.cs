@@ -55,16 +55,15 @@ public class ClientTests
         var window = new LinuxLoginWindow();
         window.Show();
         var boxes = window.GetLogicalDescendants().OfType<TextBox>().ToList();
-        var signIn = window.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Sign in");
         TextBlock Error() => window.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Foreground is ISolidColorBrush { Color: var c } && c == Color.Parse("#B82727"));
 
         boxes[0].Text = "not an email";
-        signIn.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Ui.Click(window, "Sign in");
         Assert.Equal("Enter a valid email address.", Error().Text);
 
         boxes[0].Text = "ann@example.com";
         boxes[1].Text = "wrong password";
-        signIn.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Ui.Click(window, "Sign in");
         await Ui.UntilAsync(() => Error().Text == "Email or password is incorrect.", "the refusal");
         Assert.True(Error().IsVisible);
         window.Close();
