@@ -188,6 +188,7 @@ public sealed class ScreenCaptureService : IDisposable
         try
         {
             // A failed attach is only logged, and capture goes on with the current desktop.
+            using (NativeCaptureLock.EnterScope())
             if (!DX_AttachToInputDesktop())
                 elog.log(elogPrefix, from, "DX_AttachToInputDesktop returned false", false, "CaptureStreamingPacket");
         }
@@ -202,7 +203,7 @@ public sealed class ScreenCaptureService : IDisposable
         // ─── 4. SECURE/SWITCH USER DETECTION ───
         bool isSecure = false;
         // A failing detection call counts as not secure.
-        try { isSecure = DX_IsSecureDesktop(); } catch { }
+        try { using (NativeCaptureLock.EnterScope()) isSecure = DX_IsSecureDesktop(); } catch { }
 
         if (isSecure)
         {
@@ -359,7 +360,7 @@ public sealed class ScreenCaptureService : IDisposable
         try
         {
             // The attach result is ignored here, as it is in the streaming path.
-            try { DX_AttachToInputDesktop(); } catch { }
+            try { using (NativeCaptureLock.EnterScope()) DX_AttachToInputDesktop(); } catch { }
 
             // Quality is kept within 5 to 95, so 100 becomes 95 and 0 becomes 5.
             jpegQuality = Math.Clamp(jpegQuality, 5, 95);

@@ -38,11 +38,17 @@ public static class eViewRemoteSessionState
                     if (!process.HasExited)
                         return true;
                 }
-                catch
+                catch (ArgumentException)
                 {
                     // GetProcessById throws when no process has that id, so the marker is treated
                     // as left by a finished session.
                     TryDelete(path);
+                }
+                catch
+                {
+                    // The process exists but cannot be queried, for example another user's: its
+                    // session is still live.
+                    return true;
                 }
             }
         }

@@ -86,14 +86,30 @@ internal sealed class eViewUpdateLease : IAsyncDisposable
                 return new eViewUpdateLeaseAcquireResult { IsBusy = false, Message = busyMessage };
             }
 
+            // The marker is closed before a cancellation leaves, so it is not kept locked.
+            if (cancellationToken.IsCancellationRequested)
+                stream.Dispose();
             cancellationToken.ThrowIfCancellationRequested();
 
             // The constructor starts the heartbeat at once, so the lease is live before the
-            // "start" write.
+            // "start" write. A failed first write releases it again (heartbeat and marker).
             var lease = new eViewUpdateLease(stream, markerPath, source);
-            await lease.TouchAsync("start", cancellationToken);
+            try
+            {
+                await lease.TouchAsync("start", cancellationToken);
+            }
+            catch
+            {
+                await lease.DisposeAsync();
+                throw;
+            }
             await LogLeaseAsync(callbacks, source, "Update marker acquired: path=" + markerPath + ", previousAge=" + (age == TimeSpan.MaxValue ? "missing" : age.TotalSeconds.ToString("F0", CultureInfo.InvariantCulture) + "s"));
             return new eViewUpdateLeaseAcquireResult { Lease = lease, Message = "Update marker acquired." };
+        }
+        catch (OperationCanceledException)
+        {
+            // Cancellation reaches the caller as such, not as a busy marker.
+            throw;
         }
         catch (UnauthorizedAccessException ex)
         {

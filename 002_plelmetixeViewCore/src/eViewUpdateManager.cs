@@ -261,6 +261,10 @@ public static class eViewUpdateManager
             {
             }
 
+            // A cancelled write is the caller's cancellation, not a missing write permission.
+            if (ex is OperationCanceledException)
+                throw;
+
             string message =
                 $"Update skipped because this process cannot write to the application directory. " +
                 $"appDir={appDir}, process={Environment.ProcessPath}, user={Environment.UserName}, error={ex.Message}. " +
@@ -597,10 +601,9 @@ public static class eViewUpdateManager
         eViewUpdateCallbacks? callbacks,
         CancellationToken cancellationToken)
     {
-        // Scripts share one folder under the user's temp path and differ only by a timestamp with
-        // one-second resolution.
-        string tempDir = Path.Combine(Path.GetTempPath(), "MyDeskViewerUpd");
-        Directory.CreateDirectory(tempDir);
+        // Each script gets a new folder with a random name under the temp path (owner-only on
+        // Unix), so no other user can create or replace it before it runs.
+        string tempDir = Directory.CreateTempSubdirectory("MyDeskViewerUpd").FullName;
 
         string scriptPath = Path.Combine(tempDir, "apply-eview-update-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".cmd");
         StringBuilder sb = new StringBuilder();
@@ -1175,12 +1178,18 @@ public static class eViewUpdateManager
 
             try
             {
+                // No manifest names a folder, so a folder that holds anything (logs, resources,
+                // user data) is kept; only empty ones are removed.
+                if (Directory.EnumerateFileSystemEntries(dirPath).Any())
+                {
+                    result.KeptCount++;
+                    continue;
+                }
+
                 await LogAsync(callbacks, source,
                     "Cleanup deleting unrelated directory: " + dirName);
 
-                // Every top-level subdirectory is removed recursively with no name check. Each one
-                // counts once in DeletedCount, whatever it held.
-                Directory.Delete(dirPath, true);
+                Directory.Delete(dirPath);
                 result.DeletedCount++;
             }
             catch (Exception ex)

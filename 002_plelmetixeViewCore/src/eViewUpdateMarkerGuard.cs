@@ -86,7 +86,8 @@ public static class eViewUpdateMarkerGuard
         // can refresh the combined update.zip after Remote started. In that case
         // eView's API generation is newer than this Remote marker even though the
         // Remote manifest itself still points at the older combined zip. Do not
-        // delete a fresh marker in that cross-application overlap window.
+        // delete a fresh marker in that cross-application overlap window: the older of the two
+        // generations is compared, so only a marker older than both is removed.
         if (updateType == 1)
         {
             EViewApiUpdateManifestResponse companionManifest = await apiClient.GetUpdateManifestAsync(
@@ -95,7 +96,7 @@ public static class eViewUpdateMarkerGuard
                 platform,
                 cancellationToken);
             DateTime companionGenerationUtc = AsUtc(companionManifest.GenerationUtc);
-            if (companionGenerationUtc > generationUtc)
+            if (companionGenerationUtc < generationUtc)
                 generationUtc = companionGenerationUtc;
 
             DateTime companionServerUtc = AsUtc(companionManifest.ServerUtc);

@@ -226,7 +226,7 @@ public static class StubApi
                     Ok = true,
                     UpdateType = updateType,
                     ServerUtc = DateTime.UtcNow,
-                    GenerationUtc = state.GenerationUtc,
+                    GenerationUtc = state.GenerationUtc.GetValueOrDefault(updateType),
                     Platform = served,
                     NormalVersion = state.NormalVersion,
                     BetaVersion = state.BetaVersion,

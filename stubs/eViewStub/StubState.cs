@@ -58,7 +58,8 @@ public sealed class StubState
     public List<StubUpdateFile> UpdateFiles { get; } = new();
     public string NormalVersion { get; private set; } = "";
     public string BetaVersion { get; private set; } = "";
-    public DateTime GenerationUtc { get; } = DateTime.UtcNow;
+    /// <summary>When each update type's feed (0 normal, 1 beta) was last published.</summary>
+    public Dictionary<int, DateTime> GenerationUtc { get; } = new() { [0] = DateTime.UtcNow, [1] = DateTime.UtcNow };
     public byte[] IdTokenKey { get; } = RandomNumberGenerator.GetBytes(32);
     private readonly ConcurrentDictionary<string, byte> claiming = new(StringComparer.OrdinalIgnoreCase);
     private readonly ECDsa signingKey = ECDsa.Create();

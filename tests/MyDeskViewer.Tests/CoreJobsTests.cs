@@ -53,6 +53,8 @@ public class CoreJobsTests
         string appDir = ScratchDir();
         File.WriteAllText(Path.Combine(appDir, "old-notes.txt"), "unrelated");
         Directory.CreateDirectory(Path.Combine(appDir, "Languages"));
+        Directory.CreateDirectory(Path.Combine(appDir, "logs"));
+        File.WriteAllText(Path.Combine(appDir, "logs", "app.log"), "kept");
 
         var (result, files) = await UpdateAsync(appDir);
 
@@ -65,6 +67,8 @@ public class CoreJobsTests
         Assert.Contains($"move /y \"{exe}.MyDeskViewerUpd.tmp\" \"{exe}\"", script);
         Assert.Contains(result.ApplyScriptPath, File.ReadAllText(Environment.GetEnvironmentVariable("EVIEW_CMD_LOG")!));
         Assert.False(File.Exists(Path.Combine(appDir, "old-notes.txt")));
+        Assert.True(File.Exists(Path.Combine(appDir, "logs", "app.log")));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute, File.GetUnixFileMode(Path.GetDirectoryName(result.ApplyScriptPath)!));
 
         foreach (string staged in Directory.GetFiles(appDir, "*.MyDeskViewerUpd.tmp"))
             File.Move(staged, staged[..^".MyDeskViewerUpd.tmp".Length]);
@@ -73,6 +77,13 @@ public class CoreJobsTests
         Assert.Equal(eViewUpdateStatus.Completed, result.Status);
         Assert.Equal((3, 0, 0), (result.SkippedCount, result.UpdatedCount, result.DeletedCount));
         Assert.True(File.Exists(Path.Combine(appDir, "MyDeskViewerIns.exe")));
+
+        // Cancelled once the marker is written: the run says so and leaves the marker closed.
+        using var cts = new CancellationTokenSource();
+        var callbacks = new eViewUpdateCallbacks { LogAsync = text => { if (text.StartsWith("Update marker written")) cts.Cancel(); return Task.CompletedTask; } };
+        result = await eViewUpdateManager.CheckAndApplyAsync(appDir, "tests", 0, TimeSpan.Zero, callbacks, cts.Token);
+        Assert.Equal(eViewUpdateStatus.Cancelled, result.Status);
+        using (new FileStream(eViewUpdateManager.GetMarkerPath(0), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
     }
 
     [Fact]
@@ -159,7 +170,7 @@ public class CoreJobsTests
     public async Task MarkerGuardRemovesOnlyMarkersOlderThanTheFeed()
     {
         _ = Stub.Host;
-        string marker = eViewUpdateManager.GetMarkerPath(0), aside = marker + ".before-tests";
+        string marker = eViewUpdateManager.GetMarkerPath(0), aside = marker + ".before-tests", beta = eViewUpdateManager.GetMarkerPath(1);
         Directory.CreateDirectory(Path.GetDirectoryName(marker)!);
         if (File.Exists(marker))
             File.Move(marker, aside, true); // the machine's own marker is put back afterwards
@@ -173,9 +184,18 @@ public class CoreJobsTests
             File.WriteAllText(marker, "fresh");
             Assert.False(await eViewUpdateMarkerGuard.ClearIfRemoteGenerationIsNewerAsync("tests"));
             Assert.True(File.Exists(marker));
+
+            // A beta marker newer than the beta feed stays, although the normal feed is newer.
+            File.WriteAllText(beta, "beta");
+            File.SetLastWriteTimeUtc(beta, DateTime.UtcNow.AddHours(-1));
+            Stub.Host.State.GenerationUtc[1] = DateTime.UtcNow.AddHours(-2);
+            Assert.False(await eViewUpdateMarkerGuard.ClearIfRemoteGenerationIsNewerAsync("tests", 1));
+            Assert.True(File.Exists(beta));
         }
         finally
         {
+            Stub.Host.State.GenerationUtc[1] = Stub.Host.State.GenerationUtc[0];
+            File.Delete(beta);
             File.Delete(marker);
             if (File.Exists(aside))
                 File.Move(aside, marker);
