@@ -50,11 +50,19 @@ internal static class AvaloniaQrDialog
             Content = tr("Save QR as PNG"),
             HorizontalAlignment = HorizontalAlignment.Center,
         };
+        TextBlock saveError = new()
+        {
+            Foreground = Brushes.Firebrick,
+            TextWrapping = TextWrapping.Wrap,
+            TextAlignment = TextAlignment.Center,
+            IsVisible = false,
+        };
         save.Click += async (_, _) =>
         {
             // Disabled while the picker and the write run, so clicks cannot start overlapping
             // saves.
             save.IsEnabled = false;
+            saveError.IsVisible = false;
             try
             {
                 IStorageFile? file = await dialog.StorageProvider.SaveFilePickerAsync(
@@ -80,8 +88,10 @@ internal static class AvaloniaQrDialog
                     await output.WriteAsync(png);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                saveError.Text = "The QR code was not saved: " + ex.Message;
+                saveError.IsVisible = true;
             }
             finally
             {
@@ -115,6 +125,7 @@ internal static class AvaloniaQrDialog
                     HorizontalAlignment = HorizontalAlignment.Center,
                 },
                 save,
+                saveError,
                 close,
             },
         };

@@ -140,7 +140,7 @@ internal static class LinuxLocalization
         // Empty translations count as missing.
         if(dictionary.TryGetValue(english,out var value) && !string.IsNullOrWhiteSpace(value)) return value;
         // Colon-terminated labels fall back to the entry without the colon.
-        if(english.EndsWith(':') && dictionary.TryGetValue(english[..^1],out var premise)) return premise.TrimEnd(':')+":";
+        if(english.EndsWith(':') && dictionary.TryGetValue(english[..^1],out var premise) && !string.IsNullOrWhiteSpace(premise)) return premise.TrimEnd(':')+":";
         // A template whose translation fails to format is skipped and the next key is tried.
         foreach(var key in KnownEnglish)
             if(TryMatchTemplate(english,key,out var dynamicValue) && dictionary.TryGetValue(key,out var template) && template.Contains("{0}",System.StringComparison.Ordinal))
@@ -187,8 +187,10 @@ internal static class LinuxLocalization
     {
         switch(root)
         {
-            // Window is a ContentControl, so it must be matched before the string-content case.
+            // Window and Expander are ContentControls, so they must be matched before the
+            // string-content case.
             case Window window: Track(window,window.Title); break;
+            case Expander expander: if(expander.Header is string header) Track(expander,header); break;
             case TextBlock text: Track(text,text.Text);
                 // Observed ensures one handler per TextBlock when trees are walked again.
                 if(Observed.Add(text)) text.PropertyChanged+=(_,changed)=>{
@@ -206,7 +208,6 @@ internal static class LinuxLocalization
                 }; break;
             case TextBox textBox: if(textBox.Watermark is {} watermark) Track(textBox,watermark); break;
             case ContentControl content when content.Content is string contentText: Track(content,contentText); break;
-            case Expander expander: if(expander.Header is string header) Track(expander,header); break;
         }
         if(root is Panel panel) foreach(var child in panel.Children) Walk(child);
         else if(root is Decorator{Child:{} child}) Walk(child);

@@ -147,15 +147,17 @@ internal static class LinuxMachineAccessService
         return update.Alias;
     }
 
+    private const string PasswordAlphabet = "abcdefghijklmnopqrstuvwxyz0123456789";
+
     /// <summary>
-    /// This gives 4 decimal digits, which is 10,000 possible values. The length is within the 3-128
-    /// range that SetPasswordAsync accepts.
+    /// This gives 10 lowercase letters or digits, which is 36^10 (about 3.7 * 10^15) possible
+    /// values. The length is within the 3-128 range that SetPasswordAsync accepts.
     /// </summary>
     public static string GeneratePassword()
     {
-        Span<char> chars = stackalloc char[4];
+        Span<char> chars = stackalloc char[10];
         for (var i = 0; i < chars.Length; i++)
-            chars[i] = (char)('0' + RandomNumberGenerator.GetInt32(10));
+            chars[i] = PasswordAlphabet[RandomNumberGenerator.GetInt32(PasswordAlphabet.Length)];
         return new string(chars);
     }
 

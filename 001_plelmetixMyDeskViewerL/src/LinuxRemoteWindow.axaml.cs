@@ -158,6 +158,13 @@ namespace pl.elmetix.MyDeskViewerL
                 session = guestMode
                     ? await LinuxRemoteSession.ConnectGuestAsync(config, peer.DeviceId, peer.AccessPassword, lifetimeCts.Token)
                     : await LinuxRemoteSession.ConnectAsync(config, peer, PromptForRemoteMachinePasswordAsync, lifetimeCts.Token);
+                // A window closed while the connect was finishing ran its cleanup with no session,
+                // so the session it still returned is closed here.
+                if (Volatile.Read(ref closing) != 0)
+                {
+                    await CloseSessionAsync();
+                    return;
+                }
                 // Handlers are attached before Start so events raised right after starting are not
                 // missed.
                 session.FrameChanged += Session_FrameChanged;
@@ -177,11 +184,15 @@ namespace pl.elmetix.MyDeskViewerL
                 // until this succeeds.
                 await session.SetStreamProfileAsync(selectedStreamProfileId, lifetimeCts.Token);
                 await session.RequestMonitorListAsync(lifetimeCts.Token);
+                // A session that either side ended while those requests were awaited stays ended.
+                if (Volatile.Read(ref sessionEnded) != 0)
+                {
+                    return;
+                }
 
                 QualityComboBox.IsEnabled = true;
                 ScreenImage.IsHitTestVisible = true;
                 DisconnectButton.Content = "Disconnect";
-                Interlocked.Exchange(ref sessionEnded, 0);
                 RemoteStatusText.Text = $"Connected - session {session.SessionId} - {session.TransportStatus}";
                 WaitingTitleText.Text = "Connected";
                 WaitingDetailsText.Text = "Waiting for the first full screen frame...";
@@ -191,8 +202,16 @@ namespace pl.elmetix.MyDeskViewerL
             catch (OperationCanceledException) when (lifetimeCts.IsCancellationRequested)
             {
             }
+            catch (Exception) when (Volatile.Read(ref sessionEnded) != 0)
+            {
+                // The session was ended (Disconnect or the remote side) while it was being set
+                // up; the window already shows why.
+            }
             catch (Exception ex)
             {
+                // A session that connected but failed its first requests is closed, so it does
+                // not keep streaming behind the failure panel.
+                await CloseSessionAsync();
                 RemoteStatusText.Text = "Connection failed";
                 WaitingTitleText.Text = "Connection failed";
                 WaitingDetailsText.Text = ex.Message;

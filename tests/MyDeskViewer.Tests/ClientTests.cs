@@ -229,7 +229,7 @@ public class ClientTests
         Assert.Equal("pass-1234", await LinuxMachineAccessService.SetPasswordAsync("pass-1234"));
         Assert.Equal("pass-1234", await LinuxMachineAccessService.GetPasswordAsync());
         await Assert.ThrowsAsync<ArgumentException>(() => LinuxMachineAccessService.SetPasswordAsync("ab"));
-        Assert.Matches("^[0-9]{4}$", LinuxMachineAccessService.GeneratePassword());
+        Assert.Matches("^[0-9a-z]{10}$", LinuxMachineAccessService.GeneratePassword());
 
         Assert.True(await LinuxMachineAccessService.SetAllowWithoutPasswordAsync(true));
         Assert.True(await LinuxMachineAccessService.GetAllowWithoutPasswordAsync());
