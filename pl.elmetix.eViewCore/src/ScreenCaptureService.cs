@@ -15,7 +15,7 @@ public sealed class ScreenCaptureService : IDisposable
 {
     private static readonly string elogPrefix = "ScreenCaptureService.cs";
     public const string DllPath = "eViewDX.dll";
-    public static string DllFullPath => Path.Combine(AppContext.BaseDirectory, ScreenCaptureService.DllPath);
+    public static string DllFullPath => Path.Combine(AppContext.BaseDirectory, DllPath);
     private bool _initialized = false;
     private byte[] _lastCaptureData = Array.Empty<byte>();
     private ScreenCapturePacketKind _lastPacketKind = ScreenCapturePacketKind.None;
@@ -61,7 +61,7 @@ public sealed class ScreenCaptureService : IDisposable
     {
         // Returns false without loading the library when the name is blank or the DLL file is
         // absent.
-        if (string.IsNullOrWhiteSpace(deviceName) || !File.Exists(ScreenCaptureService.DllFullPath))
+        if (string.IsNullOrWhiteSpace(deviceName) || !File.Exists(DllFullPath))
             return false;
         try
         {
@@ -100,10 +100,10 @@ public sealed class ScreenCaptureService : IDisposable
             return true;
         // The file is checked before any native call, so a missing library is reported with its
         // path instead of as a load exception.
-        if (!File.Exists(ScreenCaptureService.DllFullPath))
+        if (!File.Exists(DllFullPath))
         {
             _lastPacketKind = ScreenCapturePacketKind.Error;
-            _lastError = "Missing native dll: " + ScreenCaptureService.DllFullPath;
+            _lastError = "Missing native dll: " + DllFullPath;
             elog.log(elogPrefix, from, "DX_Init skipped: " + _lastError, false, "Initialize");
             return false;
         }
@@ -574,60 +574,60 @@ public sealed class ScreenCaptureService : IDisposable
     }
 
     // ─── P/INVOKE ───
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#1", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#1", CallingConvention = CallingConvention.StdCall)]
     private static extern bool DX_Init();
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#2", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#2", CallingConvention = CallingConvention.StdCall)]
     private static extern void DX_Shutdown();
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#7", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#7", CallingConvention = CallingConvention.StdCall)]
     private static extern bool DX_CaptureEcoDxToMemory();
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#4", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#4", CallingConvention = CallingConvention.StdCall)]
     private static extern bool DX_CaptureToMemory();
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#14", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#14", CallingConvention = CallingConvention.StdCall)]
     private static extern bool DX_CaptureToMemoryGdi();
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#13", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#13", CallingConvention = CallingConvention.StdCall)]
     private static extern bool DX_CaptureToMemoryMagnification();
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#17", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#17", CallingConvention = CallingConvention.StdCall)]
     private static extern bool DX_CaptureSecureDesktopToMemory();
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#5", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#5", CallingConvention = CallingConvention.StdCall)]
     private static extern int DX_GetLastFrameSize();
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#6", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#6", CallingConvention = CallingConvention.StdCall)]
     private static extern int DX_CopyLastFrameData(byte[] buffer, int bufferSize);
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#8", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#8", CallingConvention = CallingConvention.StdCall)]
     private static extern int DX_GetLastEcoDxSize();
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#9", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#9", CallingConvention = CallingConvention.StdCall)]
     private static extern int DX_CopyLastEcoDxData(byte[] buffer, int bufferSize);
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#15", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#15", CallingConvention = CallingConvention.StdCall)]
     private static extern IntPtr DX_GetLastError();
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#16", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#16", CallingConvention = CallingConvention.StdCall)]
     private static extern bool DX_IsSecureDesktop();
 
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#18", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#18", CallingConvention = CallingConvention.StdCall)]
     private static extern bool DX_AttachToInputDesktop();
 
     /// <summary>
     /// This ordinal may be absent from the loaded library. CaptureDxFullJpeg then turns this path
     /// off.
     /// </summary>
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#20", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(DllPath, EntryPoint = "#20", CallingConvention = CallingConvention.StdCall)]
     private static extern bool DX_CaptureToMemoryJpeg(int quality);
 
     /// <summary>
     /// The other imports marshal bool as a 4-byte Win32 BOOL. This one reads a 1-byte result and
     /// passes the device name as UTF-16.
     /// </summary>
-    [DllImport(ScreenCaptureService.DllPath, EntryPoint = "#21", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode)]
+    [DllImport(DllPath, EntryPoint = "#21", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode)]
     [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool DX_SelectOutputDevice([MarshalAs(UnmanagedType.LPWStr)] string deviceName);
 }

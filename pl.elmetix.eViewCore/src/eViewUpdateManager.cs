@@ -338,13 +338,13 @@ public static class eViewUpdateManager
                     Kind = x.AppKind,
                     FileName = x.FileName,
                     Version = x.Version,
-                    Md5 = x.Sha256,
+                    Sha256 = x.Sha256,
                     SizeBytes = x.SizeBytes,
                     Signature = x.Signature,
                     UpdateType = x.UpdateType
                 })
                 .Where(x => x.UpdateType == selectedUpdateType &&
-                            UpdateIntegrity.VerifySignatureBase64(x.Signature, UpdateChannel, selectedUpdateType, x.Kind, x.FileName, x.Version, x.SizeBytes, x.Md5))
+                            UpdateIntegrity.VerifySignatureBase64(x.Signature, UpdateChannel, selectedUpdateType, x.Kind, x.FileName, x.Version, x.SizeBytes, x.Sha256))
                 .ToList();
 
             allowedRemoteFiles = remoteFiles
@@ -397,12 +397,12 @@ public static class eViewUpdateManager
 
             string localPath = Path.Combine(appDir, remote.FileName);
             string localVersion = File.Exists(localPath) ? GetLocalFileVersion(localPath) : "missing";
-            string localMd5 = File.Exists(localPath) ? GetFileMd5(localPath) : "missing";
+            string localSha256 = File.Exists(localPath) ? GetFileSha256(localPath) : "missing";
 
-            bool needsUpdate = IsUpdateNeeded(localPath, localVersion, localMd5, remote);
+            bool needsUpdate = IsUpdateNeeded(localPath, localVersion, localSha256, remote);
 
             await LogAsync(callbacks, source,
-                $"Check: [{remote.Kind}] {remote.FileName}, localVer={localVersion}, remoteVer={remote.Version}, localMd5={ShortMd5(localMd5)}, remoteMd5={ShortMd5(remote.Md5)}, update={needsUpdate}");
+                $"Check: [{remote.Kind}] {remote.FileName}, localVer={localVersion}, remoteVer={remote.Version}, localMd5={ShortHash(localSha256)}, remoteMd5={ShortHash(remote.Sha256)}, update={needsUpdate}");
 
             if (needsUpdate) filesToUpdate.Add(remote);
             else skippedCount++;
@@ -509,7 +509,7 @@ public static class eViewUpdateManager
         {
             string localPath = Path.Combine(appDir, remote.FileName);
             string localVersion = File.Exists(localPath) ? GetLocalFileVersion(localPath) : "missing";
-            string localMd5 = File.Exists(localPath) ? GetFileMd5(localPath) : "missing";
+            string localSha256 = File.Exists(localPath) ? GetFileSha256(localPath) : "missing";
 
             result.Add(new eViewUpdateFileState
             {
@@ -517,8 +517,8 @@ public static class eViewUpdateManager
                 FilePath = localPath,
                 LocalVersion = localVersion,
                 RemoteVersion = remote.Version,
-                LocalMd5 = localMd5,
-                RemoteMd5 = remote.Md5
+                LocalMd5 = localSha256,
+                RemoteMd5 = remote.Sha256
             });
         }
 
@@ -557,7 +557,7 @@ public static class eViewUpdateManager
             // A leftover staged copy from an earlier run is removed first.
             if (File.Exists(tmpPath)) File.Delete(tmpPath);
 
-            byte[] data = await apiClient.DownloadUpdateFileAsync(remote.Id, remote.Md5, cancellationToken);
+            byte[] data = await apiClient.DownloadUpdateFileAsync(remote.Id, remote.Sha256, cancellationToken);
             await File.WriteAllBytesAsync(tmpPath, data, cancellationToken);
 
             if (!File.Exists(tmpPath))
@@ -567,16 +567,16 @@ public static class eViewUpdateManager
 
             // The downloaded bytes are checked against the manifest's SHA-256 hex. Any mismatch
             // throws, which aborts the whole update before a script is written.
-            if (!string.IsNullOrWhiteSpace(remote.Md5))
+            if (!string.IsNullOrWhiteSpace(remote.Sha256))
             {
-                string tmpMd5 = GetFileMd5(tmpPath);
-                if (!UpdateIntegrity.FixedTimeEqualsHex(tmpMd5, remote.Md5))
+                string tmpSha256 = GetFileSha256(tmpPath);
+                if (!UpdateIntegrity.FixedTimeEqualsHex(tmpSha256, remote.Sha256))
                 {
-                    throw new InvalidDataException($"Staged SHA-256 mismatch for {fileName}. manifest={remote.Md5}, TMP={tmpMd5}");
+                    throw new InvalidDataException($"Staged SHA-256 mismatch for {fileName}. manifest={remote.Sha256}, TMP={tmpSha256}");
                 }
             }
 
-            await LogAsync(callbacks, source, $"Staged: [{remote.Kind}] {fileName}, sha256={ShortMd5(remote.Md5)}");
+            await LogAsync(callbacks, source, $"Staged: [{remote.Kind}] {fileName}, sha256={ShortHash(remote.Sha256)}");
             completedBytes += Math.Max(1L, remote.SizeBytes);
 
             NotifyFileProgress(callbacks, new eViewUpdateFileProgress
@@ -913,7 +913,7 @@ public static class eViewUpdateManager
     /// one is never a downgrade. A higher one is updated. Equal or unparseable versions fall
     /// through to the hash, and with no hash, to the version text.
     /// </summary>
-    private static bool IsUpdateNeeded(string localPath, string localVersion, string localMd5, eViewRemoteUpdateFile? remote)
+    private static bool IsUpdateNeeded(string localPath, string localVersion, string localSha256, eViewRemoteUpdateFile? remote)
     {
         if (remote == null)
             return false;
@@ -932,8 +932,8 @@ public static class eViewUpdateManager
         }
 
         // An empty local hash (unreadable file) never matches, so the file is updated.
-        if (!string.IsNullOrWhiteSpace(remote.Md5))
-            return !UpdateIntegrity.FixedTimeEqualsHex(localMd5 ?? "", remote.Md5);
+        if (!string.IsNullOrWhiteSpace(remote.Sha256))
+            return !UpdateIntegrity.FixedTimeEqualsHex(localSha256 ?? "", remote.Sha256);
 
         // When either version fails to parse, any textual difference counts as newer.
         return IsRemoteNewer(localVersion, remote.Version);
@@ -1006,8 +1006,8 @@ public static class eViewUpdateManager
             return IsProjectFileForKind(fileName, appKind);
 
         // Project files catalogued under the service kind are permitted for every installation.
-        if (remoteKind.Equals("MyDeskViewerSvc", StringComparison.OrdinalIgnoreCase) &&
-            IsProjectFileForKind(fileName, "MyDeskViewerSvc"))
+        if (remoteKind.Equals(ServiceProcessName, StringComparison.OrdinalIgnoreCase) &&
+            IsProjectFileForKind(fileName, ServiceProcessName))
             return true;
 
         return false;
@@ -1141,10 +1141,10 @@ public static class eViewUpdateManager
                 FileInfo info = new FileInfo(filePath);
                 // The hash is logged before deletion so that the removed file can be identified
                 // afterwards.
-                string md5 = info.Exists ? GetFileMd5(filePath) : "";
+                string sha256 = info.Exists ? GetFileSha256(filePath) : "";
 
                 await LogAsync(callbacks, source,
-                    $"Cleanup deleting unrelated file: {fileName}, size={info.Length}, md5={ShortMd5(md5)}");
+                    $"Cleanup deleting unrelated file: {fileName}, size={info.Length}, md5={ShortHash(sha256)}");
 
                 File.Delete(filePath);
 
@@ -1287,7 +1287,7 @@ public static class eViewUpdateManager
                 {
                     FileName = info.Name,
                     SizeBytes = info.Length,
-                    Md5 = GetFileMd5(filePath)
+                    Sha256 = GetFileSha256(filePath)
                 });
             }
             catch
@@ -1406,7 +1406,7 @@ public static class eViewUpdateManager
     /// </summary>
     private static bool TryGetVersionNumber(string text, out Version version)
     {
-        if (eViewVersion.TryParseComparable(text, out Version? parsed) && parsed != null)
+        if (eViewVersion.TryParseComparable(text, out Version parsed))
         {
             version = parsed;
             return true;
@@ -1419,7 +1419,7 @@ public static class eViewUpdateManager
     /// <summary>
     /// Returns the lowercase SHA-256 hex of the file, or "" when it cannot be read.
     /// </summary>
-    private static string GetFileMd5(string filePath)
+    private static string GetFileSha256(string filePath)
     {
         try
         {
@@ -1432,7 +1432,7 @@ public static class eViewUpdateManager
         }
     }
 
-    private static string GetBytesMd5(byte[] data)
+    private static string GetBytesSha256(byte[] data)
     {
         try
         {
@@ -1447,17 +1447,17 @@ public static class eViewUpdateManager
     /// <summary>
     /// Used only to shorten hashes in log lines to their first eight characters.
     /// </summary>
-    private static string ShortMd5(string md5)
+    private static string ShortHash(string hash)
     {
-        if (string.IsNullOrWhiteSpace(md5))
+        if (string.IsNullOrWhiteSpace(hash))
             return "";
 
-        md5 = md5.Trim();
+        hash = hash.Trim();
 
-        if (md5.Length > 8)
-            return md5.Substring(0, 8);
+        if (hash.Length > 8)
+            return hash.Substring(0, 8);
 
-        return md5;
+        return hash;
     }
 
     private static string NormalizeSource(string source)
@@ -1537,7 +1537,7 @@ public static class eViewUpdateManager
     }
 
     /// <summary>
-    /// Md5 carries the manifest's SHA-256 hex, and the signature check and download use that value.
+    /// Sha256 carries the manifest's SHA-256 hex, and the signature check and download use that value.
     /// </summary>
     private sealed class eViewRemoteUpdateFile
     {
@@ -1545,7 +1545,7 @@ public static class eViewUpdateManager
         public string Kind { get; init; } = "app";
         public string FileName { get; init; } = "";
         public string Version { get; init; } = "0.0.0.0";
-        public string Md5 { get; init; } = "";
+        public string Sha256 { get; init; } = "";
         public string Signature { get; init; } = "";
         public int UpdateType { get; init; }
         public long SizeBytes { get; init; }
@@ -1562,6 +1562,6 @@ public static class eViewUpdateManager
     {
         public string FileName { get; init; } = "";
         public long SizeBytes { get; init; }
-        public string Md5 { get; init; } = "";
+        public string Sha256 { get; init; } = "";
     }
 }

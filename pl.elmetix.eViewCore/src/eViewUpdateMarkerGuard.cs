@@ -14,14 +14,14 @@ public static class eViewUpdateMarkerGuard
     private const string LogPrefix = "eViewUpdateMarkerGuard.cs";
     private const int NewerGenerationToleranceSeconds = 2;
     /// <summary>
-    /// Path for update type 0.
+    /// Path for the normal update type.
     /// </summary>
-    public static string MarkerPath => eViewUpdateManager.GetMarkerPath(0);
+    public static string MarkerPath => eViewUpdateManager.GetMarkerPath(eViewUpdatePreference.Normal);
 
     public static Task<bool> ClearIfRemoteGenerationIsNewerAsync(
         string source,
         CancellationToken cancellationToken = default)
-        => ClearIfRemoteGenerationIsNewerAsync(source, 0, cancellationToken);
+        => ClearIfRemoteGenerationIsNewerAsync(source, eViewUpdatePreference.Normal, cancellationToken);
 
     public static async Task<bool> ClearIfRemoteGenerationIsNewerAsync(
         string source,
@@ -88,11 +88,11 @@ public static class eViewUpdateMarkerGuard
         // Remote manifest itself still points at the older combined zip. Do not
         // delete a fresh marker in that cross-application overlap window: the older of the two
         // generations is compared, so only a marker older than both is removed.
-        if (updateType == 1)
+        if (updateType == eViewUpdatePreference.Beta)
         {
             EViewApiUpdateManifestResponse companionManifest = await apiClient.GetUpdateManifestAsync(
                 "MyDeskViewer",
-                0,
+                eViewUpdatePreference.Normal,
                 platform,
                 cancellationToken);
             DateTime companionGenerationUtc = AsUtc(companionManifest.GenerationUtc);

@@ -26,7 +26,7 @@ public static class eViewVersion
             return false;
 
         // Version.TryParse needs at least two parts, so a bare "101" is read as major version 101.0.
-        if (!Version.TryParse(numeric.Contains('.') ? numeric : numeric + ".0", out Version? parsed) || parsed == null)
+        if (!Version.TryParse(numeric.Contains('.') ? numeric : numeric + ".0", out Version? parsed))
             return false;
 
         version = Normalize(parsed);
@@ -54,11 +54,11 @@ public static class eViewVersion
 
     public static int Compare(string? left, string? right)
     {
-        bool leftOk = TryParseComparable(left, out Version? leftVersion);
-        bool rightOk = TryParseComparable(right, out Version? rightVersion);
+        bool leftOk = TryParseComparable(left, out Version leftVersion);
+        bool rightOk = TryParseComparable(right, out Version rightVersion);
 
         if (leftOk && rightOk)
-            return leftVersion!.CompareTo(rightVersion!);
+            return leftVersion.CompareTo(rightVersion);
 
         // An unparseable version ranks below any parseable one. Two unparseable versions compare
         // equal.
