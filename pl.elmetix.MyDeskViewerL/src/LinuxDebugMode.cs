@@ -83,15 +83,8 @@ internal static class LinuxDebugMode
         }
         else
         {
-            try
-            {
-                if (File.Exists(MarkerPath))
-                    File.Delete(MarkerPath);
-            }
-            catch
-            {
-                throw;
-            }
+            if (File.Exists(MarkerPath))
+                File.Delete(MarkerPath);
         }
 
         Volatile.Write(ref enabled, value ? 1 : 0);

@@ -78,10 +78,10 @@ internal static class LinuxLocalization
         if(string.IsNullOrWhiteSpace(envLocale)) envLocale=System.Environment.GetEnvironmentVariable("LC_MESSAGES");
         if(string.IsNullOrWhiteSpace(envLocale)) envLocale=System.Environment.GetEnvironmentVariable("LANG");
         if(string.IsNullOrWhiteSpace(envLocale)) envLocale=System.Globalization.CultureInfo.CurrentUICulture.Name;
-        var traditional=(envLocale??"").Trim().Replace('_','-').ToLowerInvariant();
+        var locale=(envLocale??"").Trim().Replace('_','-').ToLowerInvariant();
         // Traditional Chinese locales fall back to English because "zh" is the Simplified table.
         // This check runs before Normalize, which would cut "zh_TW" down to "zh".
-        if(traditional.StartsWith("zh-tw")||traditional.StartsWith("zh-hk")||traditional.StartsWith("zh-mo")||traditional.StartsWith("zh-hant")) return "en";
+        if(locale.StartsWith("zh-tw")||locale.StartsWith("zh-hk")||locale.StartsWith("zh-mo")||locale.StartsWith("zh-hant")) return "en";
         var code=Normalize(envLocale);
         return code==Automatic?"en":code;
     }
@@ -140,7 +140,7 @@ internal static class LinuxLocalization
         // Empty translations count as missing.
         if(dictionary.TryGetValue(english,out var value) && !string.IsNullOrWhiteSpace(value)) return value;
         // Colon-terminated labels fall back to the entry without the colon.
-        if(english.EndsWith(':') && dictionary.TryGetValue(english[..^1],out var premise) && !string.IsNullOrWhiteSpace(premise)) return premise.TrimEnd(':')+":";
+        if(english.EndsWith(':') && dictionary.TryGetValue(english[..^1],out var withoutColon) && !string.IsNullOrWhiteSpace(withoutColon)) return withoutColon.TrimEnd(':')+":";
         // A template whose translation fails to format is skipped and the next key is tried.
         foreach(var key in KnownEnglish)
             if(TryMatchTemplate(english,key,out var dynamicValue) && dictionary.TryGetValue(key,out var template) && template.Contains("{0}",System.StringComparison.Ordinal))

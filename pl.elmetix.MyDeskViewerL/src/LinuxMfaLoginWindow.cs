@@ -134,7 +134,7 @@ internal sealed class LinuxMfaLoginWindow : Window
         await VerifyAsync();
     }
 
-    private async System.Threading.Tasks.Task VerifyAsync()
+    private async Task VerifyAsync()
     {
         // The Enter key and the button can both start verification. This flag drops a second start
         // while a request is in flight.

@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using pl.elmetix.eViewCore;
 
 namespace pl.elmetix.MyDeskViewerL
 {
@@ -31,7 +32,7 @@ namespace pl.elmetix.MyDeskViewerL
         private readonly Button saveButton;
         private readonly List<GroupRow> groups = new List<GroupRow>();
 
-        private pl.elmetix.eViewCore.EViewApiPeerDto existingPeer;
+        private EViewApiPeerDto existingPeer;
         private bool saving;
 
         public LinuxPeerEditWindow(LinuxPeerInfo peer)
@@ -210,7 +211,7 @@ namespace pl.elmetix.MyDeskViewerL
                     // The group must exist before the upsert, because the request needs its server
                     // Id. The name stored is the one the server returns, not the typed text.
                     var group = await apiClient.EnsureGroupAsync(groupName);
-                    var saved = await apiClient.UpsertPeerAsync(new pl.elmetix.eViewCore.EViewApiPeerUpsertRequest
+                    var saved = await apiClient.UpsertPeerAsync(new EViewApiPeerUpsertRequest
                     {
                         PeerId = existingPeer?.Id ?? peer.SavedPeerId,
                         MachineId = machineId,
@@ -245,7 +246,7 @@ namespace pl.elmetix.MyDeskViewerL
             }
         }
 
-        private pl.elmetix.eViewCore.EViewApiPeerDto FindSavedPeer(pl.elmetix.eViewCore.EViewApiBootstrapResponse bootstrap)
+        private EViewApiPeerDto FindSavedPeer(EViewApiBootstrapResponse bootstrap)
         {
             // Matching by saved id comes first. Otherwise the first peer whose trimmed,
             // lower-cased machine id or login matches is used. Empty keys are skipped so a blank

@@ -255,8 +255,7 @@ namespace pl.elmetix.MyDeskViewerL
             int last = clean.LastIndexOf(':');
             if (first > 0 && first == last)
             {
-                int parsed;
-                if (int.TryParse(clean.Substring(last + 1), out parsed)) return clean.Substring(0, last);
+                if (int.TryParse(clean.Substring(last + 1), out _)) return clean.Substring(0, last);
             }
             return clean;
         }

@@ -49,7 +49,7 @@ namespace pl.elmetix.MyDeskViewerL
         /// <summary>
         /// Default profile id. It is sent on connect and replaced by the quality picker.
         /// </summary>
-        private int selectedStreamProfileId = 2;
+        private int selectedStreamProfileId = LinuxStreamProfiles.DefaultId;
         private readonly DispatcherTimer guestIdleTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
         private readonly bool guestMode;
         /// <summary>
@@ -1204,9 +1204,9 @@ namespace pl.elmetix.MyDeskViewerL
 
             // The timer is stopped before the awaits so later ticks do not start a second close.
             guestIdleTimer.Stop();
-            await LinuxLog.WriteAsync(nameof(GuestIdleTimer_Tick), $"Guest viewer idle for {10} minutes; closing session.", false);
+            await LinuxLog.WriteAsync(nameof(GuestIdleTimer_Tick), "Guest viewer idle for 10 minutes; closing session.", false);
             await CloseSessionAsync();
-            ShowDisconnectedState($"Guest session closed after {10} minutes of inactivity.");
+            ShowDisconnectedState("Guest session closed after 10 minutes of inactivity.");
         }
 
         /// <summary>

@@ -248,25 +248,23 @@ internal sealed class SoftwareEcoDxEncoder
         int bpp = BytesPerPixel(format);
         for (int row = 0; row < height; row++)
         {
-            int a = checked((y + row) * stride + x * bpp);
             // HasBase guarantees that the base and current frames share stride and geometry, so
             // the same offset indexes both buffers.
-            int b = a;
+            int offset = checked((y + row) * stride + x * bpp);
             if (format == SoftwareEcoDxPixelFormat.Bgra32)
             {
                 for (int column = 0; column < width; column++)
                 {
-                    int left = a + column * 4;
-                    int right = b + column * 4;
+                    int pixel = offset + column * 4;
                     // For Bgra32 only bytes 0 to 2 of each pixel are compared, so a change
                     // confined to the fourth byte is not reported as dirty.
-                    if (current[left] != previous[right] ||
-                        current[left + 1] != previous[right + 1] ||
-                        current[left + 2] != previous[right + 2])
+                    if (current[pixel] != previous[pixel] ||
+                        current[pixel + 1] != previous[pixel + 1] ||
+                        current[pixel + 2] != previous[pixel + 2])
                         return true;
                 }
             }
-            else if (!current.Slice(a, width * 3).SequenceEqual(previous.AsSpan(b, width * 3)))
+            else if (!current.Slice(offset, width * 3).SequenceEqual(previous.AsSpan(offset, width * 3)))
                 return true;
         }
         return false;
