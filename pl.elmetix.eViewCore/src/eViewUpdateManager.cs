@@ -1365,12 +1365,10 @@ public static class eViewUpdateManager
             return manifestVersion.Trim();
         }
 
-        string versionFromFiles = manifest.Files
+        return manifest.Files
             .Where(x => eViewUpdatePreference.Normalize(x.UpdateType) == updateType)
             .Select(x => (x.Version ?? "").Trim())
             .FirstOrDefault(x => x.Length > 0) ?? "";
-
-        return versionFromFiles;
     }
 
     /// <summary>
